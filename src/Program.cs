@@ -60,9 +60,8 @@ namespace Foundry.IntegrationGateway.Components.TransformationService
                 else
                 {
                     var streamProvider = response.Content.ReadAsMultipartAsync().Result;
-                    var emailMessages = streamProvider.Contents;
 
-                    foreach (var content in emailMessages)
+                    foreach (var content in streamProvider.Contents)
                     {
                         string result = content.ReadAsStringAsync().Result;
 
